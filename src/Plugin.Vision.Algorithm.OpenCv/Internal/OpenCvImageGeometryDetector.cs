@@ -1,6 +1,6 @@
 using OpenCvSharp;
-using BRAVANIA.Vision.Abstractions;
-using BRAVANIA.Vision.Models;
+using SDM.Vision.Abstractions;
+using SDM.Vision.Models;
 
 namespace Plugin.Vision.Algorithm.OpenCv.Internal;
 

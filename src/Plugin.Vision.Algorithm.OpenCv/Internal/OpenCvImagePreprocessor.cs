@@ -1,5 +1,5 @@
-using BRAVANIA.Vision.Abstractions;
-using BRAVANIA.Vision.Models;
+using SDM.Vision.Abstractions;
+using SDM.Vision.Models;
 
 namespace Plugin.Vision.Algorithm.OpenCv.Internal;
 

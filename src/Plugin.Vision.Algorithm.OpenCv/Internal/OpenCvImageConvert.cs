@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using OpenCvSharp;
-using BRAVANIA.Vision.Models;
+using SDM.Vision.Models;
 
 namespace Plugin.Vision.Algorithm.OpenCv.Internal;
 

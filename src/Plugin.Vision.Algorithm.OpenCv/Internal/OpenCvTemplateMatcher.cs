@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using BRAVANIA.Vision.Abstractions;
-using BRAVANIA.Vision.Models;
+using SDM.Vision.Abstractions;
+using SDM.Vision.Models;
 
 namespace Plugin.Vision.Algorithm.OpenCv.Internal;
 
