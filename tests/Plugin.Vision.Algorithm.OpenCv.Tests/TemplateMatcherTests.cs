@@ -43,4 +43,37 @@ public class TemplateMatcherTests
         Assert.Equal(30, match.Angle * 180 / Math.PI, 0);
         Assert.True(match.Score > 0.9);
     }
+
+    [Fact]
+    public async Task PatternModeFindsEachCopyAboveMinScoreUpToMaxCount()
+    {
+        using var scene = Plugin.Scene();
+        using var twice = new Mat(240, 640, MatType.CV_8UC1, Scalar.All(40));
+        scene.CopyTo(twice[new Rect(0, 0, 320, 240)]);
+        scene.CopyTo(twice[new Rect(320, 0, 320, 240)]);
+        var matcher = Plugin.Resolve<ITemplateMatcher>();
+        var pattern = new TemplateCreateOptions { Region = TemplateRegion, Parameters = new Dictionary<string, object> { ["Mode"] = "Pattern" } };
+        using var template = await matcher.CreateTemplateAsync(Plugin.Image(scene), pattern);
+
+        var three = await template.MatchAsync(Plugin.Image(twice), new TemplateMatchOptions { MinScore = 0.9, MaxCount = 3 });
+        var one = await template.MatchAsync(Plugin.Image(twice), new TemplateMatchOptions { MinScore = 0.9, MaxCount = 1 });
+
+        Assert.Equal("Shape", template.Metadata["Engine"]);
+        Assert.Equal([159.5, 479.5], three.Matches.Select(match => match.X).Order());
+        Assert.Single(one.Matches);
+    }
+
+    [Fact]
+    public async Task BadRegionsTooLargeTemplatesAndDisposedModelsFail()
+    {
+        var matcher = Plugin.Resolve<ITemplateMatcher>();
+        var scene = Plugin.Image(Plugin.Scene());
+        var template = await matcher.CreateTemplateAsync(scene, new TemplateCreateOptions());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => matcher.CreateTemplateAsync(scene, new TemplateCreateOptions { Region = new VisionRegion { Bounds = new VisionRect(400, 0, 10, 10) } }));
+        var tooLarge = await Assert.ThrowsAsync<InvalidOperationException>(() => template.MatchAsync(scene, new TemplateMatchOptions { SearchRegion = TemplateRegion }));
+        Assert.IsType<Sbm.SbmException>(tooLarge.InnerException);
+        template.Dispose();
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => template.MatchAsync(scene, new TemplateMatchOptions()));
+    }
 }
