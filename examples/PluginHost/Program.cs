@@ -109,7 +109,8 @@ try
             Console.WriteLine(Show(geometry.FitCircle(Points(1))));
             break;
         case "distance":
-            Console.WriteLine(Show(geometry.MeasureDistance(Points(1)[0], Points(2)[0])));
+            var ends = Points(1);
+            Console.WriteLine(Show(ends.Count == 2 ? geometry.MeasureDistance(ends[0], ends[1]) : throw new UsageException()));
             break;
         case "find-edge":
             var edgeOptions = new FindEdgeOptions
