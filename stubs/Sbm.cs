@@ -47,9 +47,10 @@ public abstract class MatchModel : IDisposable
     private Mat? _template;
     private float[] _angles = [0f];
     private float[] _scales = [1f];
-    private float _angleStep = 360f;
 
     protected abstract bool UsesPoseRanges { get; }
+
+    private float TrainedAngleStep => _angles.Length > 1 ? _angles[1] - _angles[0] : 360f;
 
     public void Train(byte[] data, int width, int height, int channels, TrainParams trainParams)
     {
@@ -58,7 +59,6 @@ public abstract class MatchModel : IDisposable
         _template = template;
         _angles = UsesPoseRanges ? Steps(trainParams.AngleMin, trainParams.AngleMax, trainParams.AngleStep, 360) : [0f];
         _scales = UsesPoseRanges ? Steps(trainParams.ScaleMin, trainParams.ScaleMax, trainParams.ScaleStep, float.MaxValue) : [1f];
-        _angleStep = _angles.Length > 1 ? trainParams.AngleStep : 360f;
     }
 
     /// <summary>Searches a copy shrunk by a power of two for candidates over every few angles, then the full image around each.</summary>
@@ -85,7 +85,7 @@ public abstract class MatchModel : IDisposable
         using var coarseSearch = search.Resize(new Size(search.Width / factor, search.Height / factor), 0, 0, InterpolationFlags.Area);
         using var coarseTemplate = template.Resize(new Size(template.Width / factor, template.Height / factor), 0, 0, InterpolationFlags.Area);
         var coarseStep = 180 / Math.PI * Math.Atan(2 / Math.Sqrt(Math.Pow(coarseTemplate.Width, 2) + Math.Pow(coarseTemplate.Height, 2)));
-        var stride = Math.Max(1, (int)Math.Round(coarseStep / _angleStep));
+        var stride = Math.Max(1, (int)Math.Round(coarseStep / TrainedAngleStep));
         var coarse = Search(coarseSearch, coarseTemplate, _angles.Where((_, index) => index % stride == 0).ToArray(), _scales, findParams.MinScore * 0.7f, findParams.NumMatches);
         var refined = new List<(Pose Pose, Size Box)>();
         foreach (var (pose, _) in Suppress(coarse, findParams, findParams.NumMatches + 3))
@@ -95,7 +95,7 @@ public abstract class MatchModel : IDisposable
             var centerY = (int)Math.Round((pose.Y + 0.5) * factor - 0.5);
             var window = new Rect(centerX - reach, centerY - reach, 2 * reach + 1, 2 * reach + 1).Intersect(new Rect(0, 0, search.Width, search.Height));
             using var part = new Mat(search, window);
-            var angles = _angles.Where(angle => Math.Abs((angle - pose.Angle + 540) % 360 - 180) <= stride * _angleStep).ToArray();
+            var angles = _angles.Where(angle => Math.Abs((angle - pose.Angle + 540) % 360 - 180) <= stride * TrainedAngleStep).ToArray();
             var scales = _scales.Where(scale => Math.Abs(scale - pose.Scale) < 1e-3).ToArray();
             refined.AddRange(Search(part, template, angles, scales, findParams.MinScore, 1)
                 .Select(match => (match.Pose with { X = match.Pose.X + window.X, Y = match.Pose.Y + window.Y }, match.Box)));
