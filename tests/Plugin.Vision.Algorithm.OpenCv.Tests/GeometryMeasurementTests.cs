@@ -28,6 +28,10 @@ public class GeometryMeasurementTests
         Assert.Equal(-3, circle.CenterY, 2);
         Assert.Equal(4, circle.Radius, 2);
         Assert.Equal(0, circle.Error, 2);
+
+        var arc = _measurement.FitCircle([new(70, 50), new(64.1421, 64.1421), new(50, 70)]);
+
+        Assert.Equal((50, 50, 20), (Math.Round(arc.CenterX, 2), Math.Round(arc.CenterY, 2), Math.Round(arc.Radius, 2)));
     }
 
     [Fact]

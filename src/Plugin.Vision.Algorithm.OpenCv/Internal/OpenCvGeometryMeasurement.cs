@@ -16,7 +16,7 @@ internal sealed class OpenCvGeometryMeasurement : IGeometryMeasurement
         {
             ["Engine"] = "OpenCvSharp",
             ["FitLine"] = "Cv2.FitLine",
-            ["FitCircle"] = "Cv2.MinEnclosingCircle"
+            ["FitCircle"] = "Cv2.Solve"
         }
     };
 
@@ -86,8 +86,13 @@ internal sealed class OpenCvGeometryMeasurement : IGeometryMeasurement
             throw new ArgumentException("At least three points are required to fit a circle.", nameof(points));
         }
 
-        var cvPoints = points.Select(point => new Point2f((float)point.X, (float)point.Y)).ToArray();
-        Cv2.MinEnclosingCircle(cvPoints, out var center, out var radius);
+        // Least squares over x² + y² + D·x + E·y + F = 0, so that a partial arc gives its own circle.
+        using var system = Mat.FromPixelData(points.Count, 3, MatType.CV_64FC1, points.SelectMany(point => new[] { point.X, point.Y, 1d }).ToArray());
+        using var values = Mat.FromPixelData(points.Count, 1, MatType.CV_64FC1, points.Select(point => -(point.X * point.X + point.Y * point.Y)).ToArray());
+        using var solution = new Mat();
+        var solved = Cv2.Solve(system, values, solution, DecompTypes.LU | DecompTypes.Normal);
+        var center = solved ? new Point2d(-solution.At<double>(0) / 2, -solution.At<double>(1) / 2) : default;
+        var radius = solved ? Math.Sqrt(center.X * center.X + center.Y * center.Y - solution.At<double>(2)) : 0;
         if (radius <= 0)
         {
             throw new InvalidOperationException("OpenCV returned a degenerate circle.");
