@@ -53,10 +53,12 @@ public class BarcodeReaderTests
         var requested = await _reader.DecodeAsync(image, new BarcodeReadOptions { BarcodeTypes = ["ean-13"], Region = region });
         var all = await _reader.DecodeAsync(image, new BarcodeReadOptions { BarcodeTypes = ["QR_CODE", "All"] });
         var absent = await _reader.DecodeAsync(image, new BarcodeReadOptions { BarcodeTypes = ["QR_CODE"] });
+        var leftHalf = await _reader.DecodeAsync(image, new BarcodeReadOptions { Region = new VisionRegion { Bounds = new VisionRect(-400, 0, 1000, 768) } });
 
         Assert.InRange(Assert.Single(requested.Barcodes).CenterX, 462, 562);
         Assert.Single(all.Barcodes);
         Assert.Empty(absent.Barcodes);
+        Assert.Empty(leftHalf.Barcodes);
     }
 
     [Fact]

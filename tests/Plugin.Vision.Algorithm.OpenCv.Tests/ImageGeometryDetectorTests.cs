@@ -48,11 +48,13 @@ public class ImageGeometryDetectorTests
         var inside = await _detector.FindEdgeAsync(Square(), new FindEdgeOptions { SearchRegion = region, Polarity = VisionEdgePolarity.LightToDark, Threshold = 50 });
         var wrongPolarity = await _detector.FindEdgeAsync(Square(), new FindEdgeOptions { SearchRegion = region, Polarity = VisionEdgePolarity.DarkToLight, Threshold = 50 });
         var tooWeak = await _detector.FindEdgeAsync(Square(), new FindEdgeOptions { Threshold = 200 });
+        var leftOfTheSquare = await _detector.FindEdgeAsync(Square(), new FindEdgeOptions { SearchRegion = new VisionRegion { Bounds = new VisionRect(-130, 120, 200, 40) }, Threshold = 50 });
 
         Assert.Equal(new VisionPoint(199.5, 139.5), inside.EdgePoint);
         Assert.Equal(40, inside.EdgePoints.Count);
         Assert.False(wrongPolarity.Found);
         Assert.False(tooWeak.Found);
+        Assert.False(leftOfTheSquare.Found);
         Assert.Contains("No edge", tooWeak.Message);
     }
 

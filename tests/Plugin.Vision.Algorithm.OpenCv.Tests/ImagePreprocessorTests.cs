@@ -55,6 +55,8 @@ public class ImagePreprocessorTests
 
         Assert.Equal((70, 40), (cropped.Width, cropped.Height));
         Assert.Equal(scene.At<byte>(200, 250), cropped.Data[0]);
+        var corner = _preprocessor.Crop(Plugin.Image(scene), new VisionRegion { Bounds = new VisionRect(-10, -5, 20, 10) });
+        Assert.Equal((10, 5), (corner.Width, corner.Height));
     }
 
     [Fact]

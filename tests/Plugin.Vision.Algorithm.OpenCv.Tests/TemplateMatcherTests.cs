@@ -18,12 +18,16 @@ public class TemplateMatcherTests
         Cv2.WarpAffine(scene, shifted, Mat.FromArray(new double[,] { { 1, 0, 30 }, { 0, 1, -20 } }), scene.Size(), borderValue: Scalar.All(40));
 
         var result = await template.MatchAsync(Plugin.Image(shifted), new TemplateMatchOptions());
+        var inRegion = await template.MatchAsync(Plugin.Image(shifted), new TemplateMatchOptions { SearchRegion = new VisionRegion { Bounds = new VisionRect(100, 40, 200, 160) } });
+        using var corner = await matcher.CreateTemplateAsync(Plugin.Image(scene), new TemplateCreateOptions { Region = new VisionRegion { Bounds = new VisionRect(-20, -10, 100, 100) } });
 
         var match = Assert.Single(result.Matches);
         Assert.Equal(189.5, match.X, 1);
         Assert.Equal(109.5, match.Y, 1);
         Assert.Equal(0, match.Angle);
         Assert.True(match.Score > 0.99);
+        Assert.Equal((match.X, match.Y), (Assert.Single(inRegion.Matches).X, inRegion.Matches[0].Y));
+        Assert.Equal((80, 90), (corner.Metadata["Width"], corner.Metadata["Height"]));
     }
 
     [Fact]

@@ -141,8 +141,8 @@ internal sealed class OpenCvImageGeometryDetector : IImageGeometryDetector
 
         var x = Math.Clamp((int)Math.Round(region.Bounds.X), 0, source.Width);
         var y = Math.Clamp((int)Math.Round(region.Bounds.Y), 0, source.Height);
-        var width = Math.Clamp((int)Math.Round(region.Bounds.Width), 0, source.Width - x);
-        var height = Math.Clamp((int)Math.Round(region.Bounds.Height), 0, source.Height - y);
+        var width = Math.Clamp((int)Math.Round(region.Bounds.X) + (int)Math.Round(region.Bounds.Width), 0, source.Width) - x;
+        var height = Math.Clamp((int)Math.Round(region.Bounds.Y) + (int)Math.Round(region.Bounds.Height), 0, source.Height) - y;
         if (width <= 0 || height <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(region), "Search region does not intersect the source image.");

@@ -41,7 +41,7 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         cancellationToken.ThrowIfCancellationRequested();
 
         var gray = EnsureGray8(templateImage);
-        var cropped = ApplyRegion(gray, options.Region);
+        var cropped = ApplyRegion(gray, options.Region, out _, out _);
         if (!cropped.HasData)
         {
             throw new InvalidOperationException("模板训练未完成：模板图为空。");
@@ -98,13 +98,13 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
             cancellationToken.ThrowIfCancellationRequested();
 
             var model = _model ?? throw new ObjectDisposedException(nameof(OpenCvTemplateModel));
-            var searchRegion = ApplyRegion(EnsureGray8(searchImage), options.SearchRegion);
+            var searchRegion = ApplyRegion(EnsureGray8(searchImage), options.SearchRegion, out var offsetX, out var offsetY);
             if (!searchRegion.HasData) throw new InvalidOperationException("形状匹配未完成：搜索图为空。");
 
             try
             {
                 var poses = model.Find(searchRegion.Data, searchRegion.Width, searchRegion.Height, 1, BuildFindParams(options, model is Sbm.ShapeModel));
-                return Task.FromResult(new MultiMatchResult { Matches = poses.Select(ToMatchResult).ToList() });
+                return Task.FromResult(new MultiMatchResult { Matches = poses.Select(pose => ToMatchResult(pose, offsetX, offsetY)).ToList() });
             }
             catch (Exception ex)
             {
@@ -148,12 +148,12 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         };
     }
 
-    private static MatchResult ToMatchResult(Sbm.Pose pose)
+    private static MatchResult ToMatchResult(Sbm.Pose pose, int offsetX, int offsetY)
     {
         return new MatchResult
         {
-            X = pose.X,
-            Y = pose.Y,
+            X = pose.X + offsetX,
+            Y = pose.Y + offsetY,
             Angle = pose.Angle * Math.PI / 180.0,
             Scale = pose.Scale,
             Score = pose.Score / 100.0
@@ -170,8 +170,10 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         return OpenCvImageConvert.CloneMetadata(image, gray);
     }
 
-    private static CapturedImage ApplyRegion(CapturedImage image, VisionRegion region)
+    private static CapturedImage ApplyRegion(CapturedImage image, VisionRegion region, out int offsetX, out int offsetY)
     {
+        offsetX = 0;
+        offsetY = 0;
         if (region is null || region.Shape != VisionRegionShape.Rectangle)
         {
             return image;
@@ -180,12 +182,14 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         using var source = OpenCvImageConvert.ToMat(image);
         var x = Math.Clamp((int)Math.Round(region.Bounds.X), 0, image.Width);
         var y = Math.Clamp((int)Math.Round(region.Bounds.Y), 0, image.Height);
-        var width = Math.Clamp((int)Math.Round(region.Bounds.Width), 0, image.Width - x);
-        var height = Math.Clamp((int)Math.Round(region.Bounds.Height), 0, image.Height - y);
+        var width = Math.Clamp((int)Math.Round(region.Bounds.X) + (int)Math.Round(region.Bounds.Width), 0, image.Width) - x;
+        var height = Math.Clamp((int)Math.Round(region.Bounds.Y) + (int)Math.Round(region.Bounds.Height), 0, image.Height) - y;
         if (width <= 0 || height <= 0)
         {
             throw new InvalidOperationException("模板训练未完成：ROI 与图像没有交集。");
         }
+        offsetX = x;
+        offsetY = y;
         using var roi = new global::OpenCvSharp.Mat(source, new global::OpenCvSharp.Rect(x, y, width, height));
         using var clone = roi.Clone();
         return OpenCvImageConvert.CloneMetadata(image, clone);
