@@ -21,6 +21,8 @@ public class ImagePreprocessorTests
         Assert.All(gray.Data, value => Assert.Equal(29, value));
         Assert.Equal(image.Data, copy.Data);
         Assert.Equal("OpenCvSharp", gray.Metadata["AlgorithmProvider"]);
+        var red = new CapturedImage { Data = [255, 0, 0], Width = 1, Height = 1, Channels = 3, BitsPerPixel = 8, PixelFormat = VisionImagePixelFormat.Rgb24 };
+        Assert.Equal(VisionImagePixelFormat.Rgb24, _preprocessor.ConvertPixelFormat(red, VisionImagePixelFormat.Rgb24).PixelFormat);
     }
 
     [Fact]

@@ -106,6 +106,11 @@ internal static class OpenCvImageConvert
     public static CapturedImage CloneMetadata(CapturedImage source, Mat outputMat)
     {
         var result = ToCapturedImage(outputMat, source.SourcePath);
+        if (result.Channels == source.Channels && result.BitsPerPixel == source.BitsPerPixel)
+        {
+            result.PixelFormat = source.PixelFormat;
+        }
+
         result.CameraId = source.CameraId;
         result.FrameNumber = source.FrameNumber;
         foreach (var item in source.Metadata)
