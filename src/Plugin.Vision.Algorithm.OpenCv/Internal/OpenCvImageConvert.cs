@@ -14,7 +14,7 @@ internal static class OpenCvImageConvert
             throw new ArgumentException("OpenCV image is empty.", nameof(mat));
         }
 
-        using var continuous = mat.IsContinuous() ? mat.Clone() : mat.Clone();
+        using var continuous = mat.Clone();
         var channels = continuous.Channels();
         var pixelFormat = ResolvePixelFormat(continuous.Type(), channels);
         var byteCount = checked((int)(continuous.Total() * continuous.ElemSize()));
@@ -28,7 +28,7 @@ internal static class OpenCvImageConvert
             Channels = channels,
             BitsPerPixel = continuous.Depth() switch
             {
-                MatType.CV_8U or 1 => 8,
+                MatType.CV_8U or MatType.CV_8S => 8,
                 MatType.CV_16U or MatType.CV_16S => 16,
                 MatType.CV_32F => 32,
                 _ => 8
