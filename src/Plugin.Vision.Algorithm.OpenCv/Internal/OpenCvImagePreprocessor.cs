@@ -1,3 +1,4 @@
+using OpenCvSharp;
 using SDM.Vision.Abstractions;
 using SDM.Vision.Models;
 
@@ -39,8 +40,8 @@ internal sealed class OpenCvImagePreprocessor : IImagePreprocessor
     {
         ArgumentNullException.ThrowIfNull(image);
         using var gray = OpenCvImageConvert.ToGray8Mat(image);
-        using var output = new global::OpenCvSharp.Mat();
-        global::OpenCvSharp.Cv2.Threshold(gray, output, threshold, maxValue, global::OpenCvSharp.ThresholdTypes.Binary);
+        using var output = new Mat();
+        Cv2.Threshold(gray, output, threshold, maxValue, ThresholdTypes.Binary);
         return OpenCvImageConvert.CloneMetadata(image, output);
     }
 
@@ -48,10 +49,10 @@ internal sealed class OpenCvImagePreprocessor : IImagePreprocessor
     {
         ArgumentNullException.ThrowIfNull(image);
         using var gray = OpenCvImageConvert.ToGray8Mat(image);
-        using var output = new global::OpenCvSharp.Mat();
+        using var output = new Mat();
         var radius = Math.Max(0, (int)Math.Round(radiusInPixels));
         var kernel = Math.Max(1, radius * 2 + 1);
-        global::OpenCvSharp.Cv2.GaussianBlur(gray, output, new global::OpenCvSharp.Size(kernel, kernel), 0, 0, global::OpenCvSharp.BorderTypes.Default);
+        Cv2.GaussianBlur(gray, output, new Size(kernel, kernel), 0, 0, BorderTypes.Default);
         return OpenCvImageConvert.CloneMetadata(image, output);
     }
 
@@ -74,7 +75,7 @@ internal sealed class OpenCvImagePreprocessor : IImagePreprocessor
             throw new ArgumentOutOfRangeException(nameof(region), "ROI does not intersect the source image.");
         }
 
-        using var roi = new global::OpenCvSharp.Mat(source, new global::OpenCvSharp.Rect(x, y, width, height));
+        using var roi = new Mat(source, new Rect(x, y, width, height));
         using var clone = roi.Clone();
         return OpenCvImageConvert.CloneMetadata(image, clone);
     }

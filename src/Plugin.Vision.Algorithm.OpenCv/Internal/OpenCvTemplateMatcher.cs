@@ -1,6 +1,6 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using OpenCvSharp;
 using SDM.Vision.Abstractions;
 using SDM.Vision.Models;
 
@@ -190,7 +190,7 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         }
         offsetX = x;
         offsetY = y;
-        using var roi = new global::OpenCvSharp.Mat(source, new global::OpenCvSharp.Rect(x, y, width, height));
+        using var roi = new Mat(source, new Rect(x, y, width, height));
         using var clone = roi.Clone();
         return OpenCvImageConvert.CloneMetadata(image, clone);
     }
