@@ -76,7 +76,6 @@ internal sealed class OpenCvImagePreprocessor : IImagePreprocessor
         }
 
         using var roi = new Mat(source, new Rect(x, y, width, height));
-        using var clone = roi.Clone();
-        return OpenCvImageConvert.CloneMetadata(image, clone);
+        return OpenCvImageConvert.CloneMetadata(image, roi);
     }
 }

@@ -191,8 +191,7 @@ internal sealed class OpenCvTemplateMatcher : ITemplateMatcher
         offsetX = x;
         offsetY = y;
         using var roi = new Mat(source, new Rect(x, y, width, height));
-        using var clone = roi.Clone();
-        return OpenCvImageConvert.CloneMetadata(image, clone);
+        return OpenCvImageConvert.CloneMetadata(image, roi);
     }
 
     private static InvalidOperationException MapFailure(string action, Exception ex)
