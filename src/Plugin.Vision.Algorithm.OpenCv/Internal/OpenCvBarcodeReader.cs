@@ -92,8 +92,8 @@ internal sealed class OpenCvBarcodeReader : IBarcodeReader
         }
 
         using var detector = new QRCodeDetector();
-        using var points = new Mat();
-        var content = detector.DetectAndDecode(image, out var corners, points);
+        using var straightQrCode = new Mat();
+        var content = detector.DetectAndDecode(image, out var corners, straightQrCode);
         corners ??= Array.Empty<Point2f>();
         if (string.IsNullOrWhiteSpace(content))
         {
