@@ -1,5 +1,5 @@
 // The host's part: loads the plug-in assembly by name, creates its [AutoRegister] modules, registers them
-// into the Prism container, and runs one job per command on the files and values given.
+// into the Prism container, and runs one algorithm call per command on the files and values given.
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
